@@ -125,7 +125,7 @@ namespace StandaloneLoader
         static void Main(string[] args)
         {
             // Using the application's name to create a unique directory for <USERTEMP>\EnscapeStandalone_<APP_NAME>
-            var destPath = Path.GetTempPath() + @"\" + TargetName + "_" + Assembly.GetExecutingAssembly().GetName().Name;
+            var destPath = Path.Combine(Path.GetTempPath(), TargetName + "_" + Assembly.GetExecutingAssembly().GetName().Name);
             bool ownsMutex = false;
             try
             {
@@ -147,7 +147,7 @@ namespace StandaloneLoader
                 }
 
             
-                var exePath = destPath + @"\Bin64\" + EltadorClientName;
+                var exePath = Path.Combine(destPath, "Bin64", EltadorClientName);
 
                 Log("Running DependencyInstaller...");
                 bool succeeded = true;
