@@ -18,7 +18,7 @@ namespace StandaloneLoader.Tests
             var server = TestEnvironment.StartDownloadServer(out var proxy);
             try
             {
-                var loader = TestEnvironment.StartMono("EltadorStandaloneLoader.exe", "");
+                var loader = TestEnvironment.NewMonoProcess("EltadorStandaloneLoader.exe", "");
                 loader.StartInfo.EnvironmentVariables["TMPDIR"] = tempPath;
                 loader.StartInfo.EnvironmentVariables["http_proxy"] = proxy;
                 loader.Start();

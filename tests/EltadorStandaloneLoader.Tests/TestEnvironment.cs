@@ -47,7 +47,7 @@ namespace StandaloneLoader.Tests
             return "http://127.0.0.1:" + port;
         }
 
-        internal static Process StartMono(string exeName, string arguments)
+        internal static Process NewMonoProcess(string exeName, string arguments)
         {
             var process = new Process();
             process.StartInfo.FileName = "mono";
@@ -62,7 +62,7 @@ namespace StandaloneLoader.Tests
         internal static Process StartDownloadServer(out string proxy)
         {
             proxy = UnusedProxy();
-            var server = StartMono("DownloadServer.exe", AppDomain.CurrentDomain.BaseDirectory + " " + new Uri(proxy).Port);
+            var server = NewMonoProcess("DownloadServer.exe", AppDomain.CurrentDomain.BaseDirectory + " " + new Uri(proxy).Port);
             server.Start();
             server.StandardOutput.ReadLine();
             return server;
