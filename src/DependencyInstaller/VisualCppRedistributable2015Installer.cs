@@ -11,6 +11,7 @@ namespace DependencyInstaller
         private const string DownloadUrl = "http://download.microsoft.com/download/9/3/F/93FCF1E7-E6A4-478B-96E7-D4B285925B00/vc_redist.x64.exe";
         private const string ExeFileName = "vc_redist.x64.exe";
         private const int NewerVersionExitCode = 1638;
+        private const int RestartRequiredExitCode = 3010;
 
         public static void Run()
         {
@@ -56,7 +57,7 @@ namespace DependencyInstaller
 
             process.WaitForExit();
 
-            if (process.ExitCode != 0 && process.ExitCode != NewerVersionExitCode)
+            if (process.ExitCode != 0 && process.ExitCode != NewerVersionExitCode && process.ExitCode != RestartRequiredExitCode)
             {
                 throw new DependencyInstallFailedException(
                     $"{nameof(VisualCppRedistributable2015Installer)}: Installer ExitCode: {process.ExitCode}", null);
