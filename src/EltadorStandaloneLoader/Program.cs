@@ -20,8 +20,8 @@ namespace StandaloneLoader
 
         internal static void DecompressToDirectory(Stream standaloneDataStream, string sDir)
         {
-            using (var gzip_stream = new GZipStream(standaloneDataStream, CompressionMode.Decompress, true))
-            using (BinaryReader reader = new BinaryReader(gzip_stream))
+            using (var gzipStream = new GZipStream(standaloneDataStream, CompressionMode.Decompress, true))
+            using (BinaryReader reader = new BinaryReader(gzipStream))
             {
                 while (DecompressFile(sDir, reader))
                 {
