@@ -70,8 +70,7 @@ namespace StandaloneLoader
         {
             using (StreamWriter sw = File.AppendText(Path.Combine(Path.GetTempPath(), "EltadorStandaloneLoader.log")))
             {
-                var time = DateTime.Now + ": " + msg;
-                sw.WriteLine(time);
+                sw.WriteLine(DateTime.Now + ": " + msg);
             }
         }
 
